@@ -26,7 +26,7 @@ public class AgentApiService
     /// Trailing slashes are stripped so each path joins with a single slash: "host/" plus "/health"
     /// gives "host/health".
     /// </summary>
-    public  string BaseUrl { get => _baseUrl; set { _baseUrl = value.TrimEnd('/'); _http.BaseAddress = null; } }
+    public  string BaseUrl { get => _baseUrl; set => _baseUrl = value.TrimEnd('/'); }
 
     /// <summary>
     /// Every request builds an absolute URL from _baseUrl. A timeout after 8 seconds throws and is
