@@ -19,7 +19,7 @@ public partial class LogViewModel : ViewModelBase
 
     public LogViewModel(AgentApiService api) { _api = api; }
 
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task ToggleStreamAsync()
     {
         // A second press cancels the running stream. The first call's finally block then resets
