@@ -95,7 +95,7 @@ public static class AgentStubHost
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, app.Lifetime.ApplicationStopping);
             var events    = Channel.CreateUnbounded<string>();
             lock (clients) clients.Add(events);
-            var receiving = Task.Run(async () =>
+            _ = Task.Run(async () =>
             {
                 try { while ((await ws.ReceiveAsync(new byte[1024], cts.Token)).MessageType != WebSocketMessageType.Close) { } }
                 catch { }
