@@ -21,6 +21,7 @@ public class JobTests
     public static AppBuilder BuildAvaloniaApp() => Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     const string State = """{"in_game":false,"cuo_alive":false,"hp":50,"max_hp":120,"gold":75,"x":12,"y":40,"last_action":null}""";
+    static readonly string InGameState = State.Replace("\"in_game\":false", "\"in_game\":true");
 
     // The stand-in on a free loopback port, with a state file of the test's own.
     static async Task<WebApplication> StartStub(string state = State)
@@ -99,7 +100,7 @@ public class JobTests
     [AvaloniaFact]
     public async Task Typed_commands_get_replies_errors_and_a_capped_history()
     {
-        await using var stub = await StartStub(State.Replace("\"in_game\":false", "\"in_game\":true"));
+        await using var stub = await StartStub(InGameState);
         var control = Connect(stub).Control;
 
         control.CmdText = "  ir ao banco ";
@@ -133,7 +134,7 @@ public class JobTests
     [AvaloniaFact]
     public async Task Log_streams_events_until_the_second_press()
     {
-        await using var stub = await StartStub(State.Replace("\"in_game\":false", "\"in_game\":true"));
+        await using var stub = await StartStub(InGameState);
         var vm  = Connect(stub);
         var log = vm.Log;
         var api = new AgentApiService { BaseUrl = stub.Urls.First() };
