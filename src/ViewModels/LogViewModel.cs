@@ -92,7 +92,7 @@ public partial class LogViewModel : ViewModelBase
             {
                 var text  = root.TryGetProperty("text",        out var tr) ? tr.GetString() : "";
                 var expl  = root.TryGetProperty("explanation", out var ex) ? ex.GetString() : "";
-                return $"{'─',1}── 👤 {text}\n      ⚡ {expl}";
+                return $"─── 👤 {text}\n      ⚡ {expl}";
             }
 
             // Unknown types show the raw JSON, cut to 120 characters.
