@@ -113,7 +113,7 @@ public class AgentApiService
     }
 
     /// <summary>Conecta ao WebSocket /ws/log e chama onLine para cada mensagem recebida.</summary>
-    public async Task ConnectLogStreamAsync(Action<string> onLine, System.Threading.CancellationToken ct)
+    public async Task ConnectLogStreamAsync(Action<string> onLine, CancellationToken ct)
     {
         // "https" becomes "wss" and "http" becomes "ws". Nothing here catches, so connect and
         // receive failures, including cancellation, reach the caller.
@@ -121,7 +121,7 @@ public class AgentApiService
         using var ws = new ClientWebSocket();
         await ws.ConnectAsync(new Uri($"{wsBase}/ws/log"), ct);
         var buf = new byte[8192];
-        var sb  = new System.Text.StringBuilder();
+        var sb  = new StringBuilder();
         while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
         {
             var result = await ws.ReceiveAsync(new ArraySegment<byte>(buf), ct);
